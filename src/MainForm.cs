@@ -15,7 +15,7 @@ namespace MoJoRemoteHelp
 {
     public class MainForm : Form
     {
-        private const string Api="https://app.obvitia.eu/api-v1";
+        private static readonly string Api=Environment.GetEnvironmentVariable("REMOTE_HELP_API")??"https://app.obvitia.eu/api-v1";
         private const string Version="1.1.0";
         private TextBox codeBox, logBox;
         private Label statusLabel;
