@@ -39,9 +39,11 @@ namespace MoJoRemoteHelp.Tests
             // clear_temp_files cleans $TEMP for real: give it a folder of its own.
             Directory.CreateDirectory(temp);Environment.SetEnvironmentVariable("TEMP",temp);
             // The loop's thread may not touch this class's statics before this constructor ends.
-            Control c=null;var ready=new ManualResetEventSlim();
-            var t=new Thread(()=>{c=new Control();IntPtr h=c.Handle;ready.Set();Application.Run();}){IsBackground=true};
-            t.SetApartmentState(ApartmentState.STA);t.Start();ready.Wait();ui=c;
+            // A display that can't be opened fails every test at once instead of hanging the run.
+            Control c=null;Exception error=null;var ready=new ManualResetEventSlim();
+            var t=new Thread(()=>{try{c=new Control();IntPtr h=c.Handle;}catch(Exception e){error=e;}ready.Set();if(error==null)Application.Run();}){IsBackground=true};
+            t.SetApartmentState(ApartmentState.STA);t.Start();ready.Wait();
+            if(error!=null)throw error;ui=c;
         }
         public MainFormTests()
         {
