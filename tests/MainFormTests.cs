@@ -53,11 +53,11 @@ namespace MoJoRemoteHelp.Tests
         }
         private static void Answer(HttpListenerContext c)
         {
-            string path=c.Request.Url.AbsolutePath,reply="{}";int status=200;
-            lock(seen)seen.Add(Tuple.Create(path,c.Request.Headers["Authorization"],json.Deserialize<Dictionary<string,object>>(new StreamReader(c.Request.InputStream).ReadToEnd())));
+            string path=c.Request.Url.AbsolutePath,bearer=c.Request.Headers["Authorization"],reply="{}";int status=200;
+            lock(seen)seen.Add(Tuple.Create(path,bearer,json.Deserialize<Dictionary<string,object>>(new StreamReader(c.Request.InputStream).ReadToEnd())));
             if(path.EndsWith("/enroll-code")){status=enrollStatus;reply=enrollBody;}
             // Only this test's form takes the queued replies, not one a failed test left open.
-            else if(path.EndsWith("/poll")&&(c.Request.Headers["Authorization"]!=auth||!polls.TryDequeue(out reply)))reply="{\"session_status\":\"waiting\",\"poll_after_seconds\":1}";
+            else if(path.EndsWith("/poll")&&(bearer!=auth||!polls.TryDequeue(out reply)))reply="{\"session_status\":\"waiting\",\"poll_after_seconds\":1}";
             var b=Encoding.UTF8.GetBytes(reply);c.Response.StatusCode=status;c.Response.OutputStream.Write(b,0,b.Length);c.Response.Close();
         }
         /// <summary>
