@@ -151,7 +151,8 @@ namespace MoJoRemoteHelp
                     // default of 2000 ms is kept.
                     if(r.ContainsKey("poll_after_seconds"))try{delay=Math.Max(1000,Convert.ToInt32(r["poll_after_seconds"])*1000);}catch{}
                 }
-                catch(TaskCanceledException){break;}catch(Exception ex){Log("Tijdelijke verbindingsfout: "+ex.Message);tempError=true;}
+                // A request that hits the HTTP timeout is cancelled too; only a stop ends polling.
+                catch(TaskCanceledException)when(ct.IsCancellationRequested){break;}catch(Exception ex){Log("Tijdelijke verbindingsfout: "+ex.Message);tempError=true;}
                 if(ct.IsCancellationRequested)break;
                 try{await Task.Delay(tempError?4000:delay,ct);}catch{break;}
             }
@@ -175,7 +176,7 @@ namespace MoJoRemoteHelp
                 await SendResult(id,output.Item1==0?"completed":"failed",verRaw,verification,output.Item1==0?"":Limit(output.Item3,1000));
                 Log(output.Item1==0?"Actie afgerond.":"Actie gaf een foutcode; MoJo beoordeelt het resultaat.");
             }
-            catch(Exception ex){try{Task.Run(()=>SendResult(id,"failed",new Dictionary<string,object>(),new Dictionary<string,object>{{"verified",false}},Limit(ex.Message,1000))).Wait();}catch{}Log("Actie mislukt: "+ex.Message);}
+            catch(Exception ex){try{await SendResult(id,"failed",new Dictionary<string,object>(),new Dictionary<string,object>{{"verified",false}},Limit(ex.Message,1000));}catch{}Log("Actie mislukt: "+ex.Message);}
         }
         private Tuple<int,string,string> RunScript(string script,string key)
         {

@@ -58,6 +58,8 @@ namespace MoJoRemoteHelp.Tests
             if(path.EndsWith("/enroll-code")){status=enrollStatus;reply=enrollBody;}
             // Only this test's form takes the queued replies, not one a failed test left open.
             else if(path.EndsWith("/poll")&&(bearer!=auth||!polls.TryDequeue(out reply)))reply="{\"session_status\":\"waiting\",\"poll_after_seconds\":1}";
+            // An empty reply is never sent: the client's own timeout ends that request.
+            if(reply=="")return;
             var b=Encoding.UTF8.GetBytes(reply);c.Response.StatusCode=status;c.Response.OutputStream.Write(b,0,b.Length);c.Response.Close();
         }
         /// <summary>
@@ -92,6 +94,7 @@ namespace MoJoRemoteHelp.Tests
         public void PolledActionsRunOnlyFromTheTableAndReportUntilTheSessionEnds()
         {
             string old=Path.Combine(temp,"old.tmp");File.WriteAllText(old,"x");File.SetLastWriteTime(old,DateTime.Now.AddDays(-8));
+            polls.Enqueue(""); // the first poll outlasts the client's timeout; polling goes on
             polls.Enqueue("{\"session_status\":\"active\",\"action\":{\"id\":\"a1\",\"action_key\":\"clear_temp_files\"}}");
             polls.Enqueue("{\"action\":{\"id\":\"a2\",\"action_key\":\"format_disk\"}}");
             var f=Connect("ABCDE12345");
@@ -101,6 +104,7 @@ namespace MoJoRemoteHelp.Tests
             Assert.Contains("\"Success\":true",Field(r[0],"result","output"));Assert.False(File.Exists(old));
             Assert.Equal("a2",r[1]["action_id"]);Assert.Equal("failed",r[1]["status"]);Assert.StartsWith("Actie niet toegestaan",Field(r[1],"error"));
             Assert.Equal("MoJo AI is bezig met diagnose / herstel",Text(f,Status));
+            Assert.Contains("Tijdelijke verbindingsfout",Text(f,Log));
             polls.Enqueue("{\"session_status\":\"closed\"}");
             WaitFor(()=>Text(f,Status)=="Sessie afgerond");
             // Absence can only be shown by waiting: three times the one-second poll interval.
