@@ -169,11 +169,11 @@ namespace MoJoRemoteHelp
                 var output=await Task.Run(()=>RunScript(scripts[key],key));
                 // Output is capped at 60000 characters to keep the request within the serializer's
                 // 262144-character limit.
-                var verRaw=new Dictionary<string,object>{{"exit_code",output.Item1},{"output",Limit(output.Item2,60000)}};
+                var result=new Dictionary<string,object>{{"exit_code",output.Item1},{"output",Limit(output.Item2,60000)}};
                 var verification=new Dictionary<string,object>{{"action_key",key},{"completed_at",DateTime.UtcNow.ToString("o")},{"process_exit_code",output.Item1},{"verified",output.Item1==0}};
                 // Exit code 0 alone decides between completed and failed. Error text is sent only
                 // on failure and is cut to 1000 characters.
-                await SendResult(id,output.Item1==0?"completed":"failed",verRaw,verification,output.Item1==0?"":Limit(output.Item3,1000));
+                await SendResult(id,output.Item1==0?"completed":"failed",result,verification,output.Item1==0?"":Limit(output.Item3,1000));
                 Log(output.Item1==0?"Actie afgerond.":"Actie gaf een foutcode; MoJo beoordeelt het resultaat.");
             }
             catch(Exception ex){try{await SendResult(id,"failed",new Dictionary<string,object>(),new Dictionary<string,object>{{"verified",false}},Limit(ex.Message,1000));}catch{}Log("Actie mislukt: "+ex.Message);}
